@@ -70,8 +70,7 @@ internal static class AtShare
         Marshal.Release(ptr);
 
         // Only deliver file(s) ON DataRequested — never eagerly.
-        Windows.Foundation.TypedEventHandler<Windows.ApplicationModel.DataTransfer.DataTransferManager,
-          Windows.ApplicationModel.DataTransfer.DataRequestedEventArgs> onRequested = (sender, ev) =>
+        dtm.DataRequested += (sender, ev) =>
         {
           var deferral = ev.Request.GetDeferral();
           try
@@ -94,15 +93,12 @@ internal static class AtShare
           }
           finally { deferral.Complete(); }
         };
-        dtm.DataRequested += onRequested;
 
         // Delivery confirmation: remembers that a share target was picked.
-        Windows.Foundation.TypedEventHandler<Windows.ApplicationModel.DataTransfer.DataTransferManager,
-          Windows.ApplicationModel.DataTransfer.TargetApplicationChosenEventArgs> onChosen = (sender, ev) =>
+        dtm.TargetApplicationChosen += (sender, ev) =>
         {
           chosen = true;
         };
-        dtm.TargetApplicationChosen += onChosen;
 
         interop.ShowShareUIForWindow(form.Handle);
         shown = true;
